@@ -15,7 +15,6 @@ namespace EVRIRIX
     {
         private const string AllName = "ALL";
         private readonly ObservableCollection<McuItem> items = new ObservableCollection<McuItem>();
-        private IEnumerable<string> mulItemsSource;
         private ObservableCollection<string> selectedItems = new ObservableCollection<string>();
 
         public MultiSelectComboBox()
@@ -26,10 +25,9 @@ namespace EVRIRIX
 
         public IEnumerable<string> MulItemsSource
         {
-            get { return mulItemsSource; }
+            get { return items.Skip(1).Select(m => m.Name).ToList(); }
             set
             {
-                mulItemsSource = value;
                 items.Clear();
                 items.Add(new McuItem { Name = AllName });
                 foreach (string name in value)
