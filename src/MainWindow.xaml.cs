@@ -261,7 +261,6 @@ namespace EVRIRIX
 
                                     try
                                     {
-                                        Stream stream = entry.Open();
                                         // Entry paths use '/', which Windows accepts as a
                                         // separator. An entry at the archive root has no '/', so
                                         // Remove throws and the catch only logs it.
@@ -269,6 +268,7 @@ namespace EVRIRIX
                                         Directory.CreateDirectory(fileDir);
                                         string filePath = info.SavePath + "\\" + entry.FullName;
                                         // File.Create overwrites any existing file.
+                                        using (Stream stream = entry.Open())
                                         using (FileStream fs = File.Create(filePath))
                                         {
                                             stream.CopyTo(fs);
@@ -383,7 +383,7 @@ namespace EVRIRIX
             saveInfo.SelectedMCU = mcuComb.SelectedItems;
             Thread thread = new Thread(JLinkPatch);
             thread.Start(saveInfo);
-            PatchBtn.IsEnabled = false;
+            JLPatchBtn.IsEnabled = false;
         }
 
         private void JLinkPatch(object saveDirPath)
@@ -407,12 +407,12 @@ namespace EVRIRIX
                                     {
                                         try//对于上位机软件包V7.70以上版本 放置到"C:\Users\"+用户名+"\AppData\Roaming\SEGGER\JLinkDevices\"目录下
                                         {
-                                            Stream stream = entry.Open();
                                             var appDataPath = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
                                             var jlinkDataPath = appDataPath + @"\SEGGER";
                                             string fileDir = jlinkDataPath + "\\" + entry.FullName.Remove(entry.FullName.LastIndexOf("/"));
                                             Directory.CreateDirectory(fileDir);
                                             string filePath = fileDir + "\\" + entry.Name;
+                                            using (Stream stream = entry.Open())
                                             using (FileStream fs = File.Create(filePath))
                                             {
                                                 stream.CopyTo(fs);
@@ -436,7 +436,6 @@ namespace EVRIRIX
                                             // JLinkDevices.xml is missing or unreadable, every
                                             // entry in this branch fails and is only logged.
                                             var oldDeviceList = GetJLinkDevices(info.SavePath + "\\JLinkDevices.xml");
-                                            Stream stream = entry.Open();
                                             if (entry.Name.ToLower().Contains(".xml"))
                                             {
                                                 //获取补丁JlinkDevices.xml
@@ -445,6 +444,7 @@ namespace EVRIRIX
                                                 // folder under its own name and then parsed from
                                                 // there.
                                                 string filePath = fileDir + "\\" + entry.Name;
+                                                using (Stream stream = entry.Open())
                                                 using (FileStream fs = File.Create(filePath))
                                                 {
                                                     stream.CopyTo(fs);
@@ -483,6 +483,7 @@ namespace EVRIRIX
                                                 string fileDir = info.SavePath + "\\" + entry.FullName.Remove(entry.FullName.LastIndexOf("/")).Remove(0,entry.FullName.IndexOf("/")+1);
                                                 Directory.CreateDirectory(fileDir);
                                                 string filePath = fileDir + "\\" + entry.Name;
+                                                using (Stream stream = entry.Open())
                                                 using (FileStream fs = File.Create(filePath))
                                                 {
                                                     stream.CopyTo(fs);
@@ -504,7 +505,7 @@ namespace EVRIRIX
                 new Action(() =>
                 {
                     try
-                    { PatchBtn.IsEnabled = true; }
+                    { JLPatchBtn.IsEnabled = true; }
                     catch
                     { }
                 })
