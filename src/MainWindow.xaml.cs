@@ -54,12 +54,12 @@ namespace EVRIRIX
                     if (osKey.GetValue("DisplayName").ToString() == "IAR Embedded Workbench for Arm" ||
                         osKey.GetValue("DisplayName").ToString() == "IAR Embedded Workbench for ARM")
                     {
-                        var date = new EWInfo();
+                        var install = new EWInfo();
                         var ver = (string)osKey.GetValue("DisplayVersion");
                         var loc = (string)osKey.GetValue("InstallLocation");
-                        date.Version = ver;
-                        date.Location = loc;
-                        EWLocation.Add(date);
+                        install.Version = ver;
+                        install.Location = loc;
+                        EWLocation.Add(install);
                     }
                 }
             }
@@ -74,32 +74,32 @@ namespace EVRIRIX
             if (EWLocation.Count > 0) lvUsers.SelectedIndex = 0;
 
             var Jlinkloc = new List<EWInfo>();
-            string bath = @"SOFTWARE\SEGGER\J-Link";
-            RegistryKey OemKey = Registry.CurrentUser.OpenSubKey(bath);
+            string jlinkReg = @"SOFTWARE\SEGGER\J-Link";
+            RegistryKey jlinkKey = Registry.CurrentUser.OpenSubKey(jlinkReg);
             try
             {
                 // With no subkeys, the version and path are read from the J-Link key itself.
                 // Otherwise each subkey counts as one installation.
-                if (OemKey.GetSubKeyNames().Length == 0)
+                if (jlinkKey.GetSubKeyNames().Length == 0)
                 {
-                    var date = new EWInfo();
-                    var ver = OemKey.GetValue("CurrentVersion").ToString();
-                    var loc = (string)OemKey.GetValue("InstallPath");
-                    date.Version = ver;
-                    date.Location = loc;
-                    Jlinkloc.Add(date);
+                    var install = new EWInfo();
+                    var ver = jlinkKey.GetValue("CurrentVersion").ToString();
+                    var loc = (string)jlinkKey.GetValue("InstallPath");
+                    install.Version = ver;
+                    install.Location = loc;
+                    Jlinkloc.Add(install);
                 }
                 else
                 {
-                    foreach (String keyName in OemKey.GetSubKeyNames())
+                    foreach (String keyName in jlinkKey.GetSubKeyNames())
                     {
-                        RegistryKey subOem = Registry.CurrentUser.OpenSubKey(bath + @"\" + keyName);
-                        var date = new EWInfo();
-                        var ver = subOem.GetValue("CurrentVersion").ToString();
-                        var loc = (string)subOem.GetValue("InstallPath");
-                        date.Version = ver;
-                        date.Location = loc;
-                        Jlinkloc.Add(date);
+                        RegistryKey subKey = Registry.CurrentUser.OpenSubKey(jlinkReg + @"\" + keyName);
+                        var install = new EWInfo();
+                        var ver = subKey.GetValue("CurrentVersion").ToString();
+                        var loc = (string)subKey.GetValue("InstallPath");
+                        install.Version = ver;
+                        install.Location = loc;
+                        Jlinkloc.Add(install);
                     }
                 }
             }
@@ -144,10 +144,10 @@ namespace EVRIRIX
             // Starts with the first listed MCU selected.
             mcuComb.SelectedItems = new ObservableCollection<string>() { mcu[0] };
 
-            LBIni();
+            ShowSteps();
         }
 
-        private void LBIni()
+        private void ShowSteps()
         {
             LogTB.Foreground = Brushes.Purple;
             // PadRight(35) lines up the two columns in the monospaced Consolas font. A label of 35
@@ -167,7 +167,7 @@ namespace EVRIRIX
             {
                 iarPath = (lvUsers.SelectedItems[0] as EWInfo).Location;
             }
-            LBIni();
+            ShowSteps();
         }
 
         private void PatchBtnButton_Click(object sender, RoutedEventArgs e)
@@ -203,9 +203,9 @@ namespace EVRIRIX
 
         }
 
-        private void IarPatch(object saveDirPath)
+        private void IarPatch(object saveInfo)
         {
-            SaveInfo info = (SaveInfo)saveDirPath;
+            SaveInfo info = (SaveInfo)saveInfo;
             
             string appName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
             foreach (string resFileName in Assembly.GetExecutingAssembly().GetManifestResourceNames())
@@ -324,9 +324,9 @@ namespace EVRIRIX
                 }
 
                 //获取所有文件夹名称
-                string[] ifileDir = Directory.GetDirectories(sourceDirPath);
+                string[] fileDirList = Directory.GetDirectories(sourceDirPath);
                 //遍历所有文件夹
-                foreach (string fileDir in ifileDir)
+                foreach (string fileDir in fileDirList)
                 {
                     CopyDirectory(fileDir, saveDirPath + "\\" + Path.GetFileName(fileDir));//递归
                 }
@@ -386,9 +386,9 @@ namespace EVRIRIX
             JLPatchBtn.IsEnabled = false;
         }
 
-        private void JLinkPatch(object saveDirPath)
+        private void JLinkPatch(object saveInfo)
         {
-            SaveInfo info = (SaveInfo)saveDirPath;
+            SaveInfo info = (SaveInfo)saveInfo;
             string appName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
             foreach (string resFileName in Assembly.GetExecutingAssembly().GetManifestResourceNames())
             {
@@ -565,7 +565,7 @@ namespace EVRIRIX
                 jlinkVer = (JlinkUsers.SelectedItems[0] as EWInfo).Version;
                 jlinkPath = (JlinkUsers.SelectedItems[0] as EWInfo).Location;
             }
-            LBIni();
+            ShowSteps();
         }
 
         /// <summary>
