@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows.Data;
 using System.Xml.Serialization;
 
@@ -19,7 +20,7 @@ namespace EVRIRIX
             Height = height;
         }
 
-        public object Convert(object value, Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value == null)
                 return 0;
@@ -29,7 +30,7 @@ namespace EVRIRIX
             return Math.Max(actualHeight - Height, 0);
         }
 
-        public object ConvertBack(object value, Type targetType, object parameter, global::System.Globalization.CultureInfo culture)
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             return Binding.DoNothing;
         }

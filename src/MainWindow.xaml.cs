@@ -55,10 +55,8 @@ namespace EVRIRIX
                         osKey.GetValue("DisplayName").ToString() == "IAR Embedded Workbench for ARM")
                     {
                         var install = new EWInfo();
-                        var ver = (string)osKey.GetValue("DisplayVersion");
-                        var loc = (string)osKey.GetValue("InstallLocation");
-                        install.Version = ver;
-                        install.Location = loc;
+                        install.Version = (string)osKey.GetValue("DisplayVersion");
+                        install.Location = (string)osKey.GetValue("InstallLocation");
                         EWLocation.Add(install);
                     }
                 }
@@ -83,10 +81,8 @@ namespace EVRIRIX
                 if (jlinkKey.GetSubKeyNames().Length == 0)
                 {
                     var install = new EWInfo();
-                    var ver = jlinkKey.GetValue("CurrentVersion").ToString();
-                    var loc = (string)jlinkKey.GetValue("InstallPath");
-                    install.Version = ver;
-                    install.Location = loc;
+                    install.Version = jlinkKey.GetValue("CurrentVersion").ToString();
+                    install.Location = (string)jlinkKey.GetValue("InstallPath");
                     Jlinkloc.Add(install);
                 }
                 else
@@ -95,10 +91,8 @@ namespace EVRIRIX
                     {
                         RegistryKey subKey = Registry.CurrentUser.OpenSubKey(jlinkReg + @"\" + keyName);
                         var install = new EWInfo();
-                        var ver = subKey.GetValue("CurrentVersion").ToString();
-                        var loc = (string)subKey.GetValue("InstallPath");
-                        install.Version = ver;
-                        install.Location = loc;
+                        install.Version = subKey.GetValue("CurrentVersion").ToString();
+                        install.Location = (string)subKey.GetValue("InstallPath");
                         Jlinkloc.Add(install);
                     }
                 }
@@ -110,7 +104,7 @@ namespace EVRIRIX
             if (Jlinkloc.Count > 0) JlinkUsers.SelectedIndex = 0;
 
             ObservableCollection<string> mcu = new ObservableCollection<string>();
-            string appName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            string appName = Assembly.GetExecutingAssembly().GetName().Name;
             foreach (string resFileName in Assembly.GetExecutingAssembly().GetManifestResourceNames())
             {
                 if (resFileName == appName + ".config.zip")
@@ -207,7 +201,7 @@ namespace EVRIRIX
         {
             SaveInfo info = (SaveInfo)saveInfo;
             
-            string appName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            string appName = Assembly.GetExecutingAssembly().GetName().Name;
             foreach (string resFileName in Assembly.GetExecutingAssembly().GetManifestResourceNames())
             {
                 if (resFileName == appName + ".config.zip")
@@ -389,7 +383,7 @@ namespace EVRIRIX
         private void JLinkPatch(object saveInfo)
         {
             SaveInfo info = (SaveInfo)saveInfo;
-            string appName = Assembly.GetExecutingAssembly().GetName().Name.ToString();
+            string appName = Assembly.GetExecutingAssembly().GetName().Name;
             foreach (string resFileName in Assembly.GetExecutingAssembly().GetManifestResourceNames())
             {
                 if (resFileName == appName + ".JLinkDevices.zip")
@@ -584,10 +578,8 @@ namespace EVRIRIX
             }
             else
             {
-                double x = 0;
-                var lastItem = last as System.Windows.Controls.ListViewItem;
-                var lastPoint = lastItem.TranslatePoint(new Point(), list);
-                var rec = new Rect(x, lastPoint.Y, list.ActualWidth, last.ActualHeight);
+                var lastPoint = last.TranslatePoint(new Point(), list);
+                var rec = new Rect(0, lastPoint.Y, list.ActualWidth, last.ActualHeight);
                 if (!rec.Contains(clickPoint))
                 {
                     list.SelectedItem = null;
